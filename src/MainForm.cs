@@ -367,8 +367,7 @@ public class MainForm : Form
         using var dlg = new FolderBrowserDialog
         {
             Description = "Choose the folder for ZendaRio (new or existing installation)",
-            UseDescriptionForTitle = true,
-            InitialDirectory = up.GameDir,
+            SelectedPath = up.GameDir,
             ShowNewFolderButton = true,
         };
         if (dlg.ShowDialog(this) != DialogResult.OK) return;

@@ -113,10 +113,9 @@ public class Updater
     {
         // Decompression stays off so the bytes written to disk are exactly the bytes that were
         // hashed.
-        var h = new HttpClient(new SocketsHttpHandler
+        var h = new HttpClient(new HttpClientHandler
         {
-            AutomaticDecompression = DecompressionMethods.None,
-            ConnectTimeout = TimeSpan.FromSeconds(20)
+            AutomaticDecompression = DecompressionMethods.None
         });
         // No overall timeout because large downloads can take long; stalls are handled per read
         // instead.
@@ -321,8 +320,8 @@ public class Updater
             // A server that ignores Range answers 200 with the full body; the part is then
             // recreated from scratch and the progress already counted for it is subtracted.
             if (have > 0 && resp.StatusCode != HttpStatusCode.PartialContent) { add(-have); have = 0; }
-            await using var src = await resp.Content.ReadAsStreamAsync(ct);
-            await using var dst = new FileStream(part, have > 0 ? FileMode.Append : FileMode.Create,
+            using var src = await resp.Content.ReadAsStreamAsync(ct);
+            using var dst = new FileStream(part, have > 0 ? FileMode.Append : FileMode.Create,
                 FileAccess.Write, FileShare.None, 1 << 20);
             var buf = new byte[256 * 1024];
             // A read that stalls for a minute aborts the download
@@ -375,8 +374,8 @@ public class Updater
         using (var resp = await Http.GetAsync(ObjUrl(l.sha256!), HttpCompletionOption.ResponseHeadersRead, ct))
         {
             resp.EnsureSuccessStatusCode();
-            await using var s = await resp.Content.ReadAsStreamAsync(ct);
-            await using var d = File.Create(tmp);
+            using var s = await resp.Content.ReadAsStreamAsync(ct);
+            using var d = File.Create(tmp);
             await s.CopyToAsync(d, ct);
         }
         if (Sha(tmp) != l.sha256) { File.Delete(tmp); throw new Exception("The launcher update file is corrupted."); }
