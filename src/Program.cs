@@ -85,13 +85,13 @@ public class LocalState
 }
 public static class Config
 {
-    // Base URL of the files for the launcher (HTTPS).
-    public const string BaseUrl = "https://zendario.example/launcher/";
-    public const string PanelUrl = BaseUrl + "launcher.html";
+    // Base URL of the files for the launcher (HTTPS); EVNORIA_BASE_URL points it elsewhere.
+    public static string BaseUrl => Environment.GetEnvironmentVariable("EVNORIA_BASE_URL") ?? "https://zendario.example/launcher/";
+    public static string PanelUrl => BaseUrl + "launcher.html";
     public const string BasePath = "/launcher/";
 
-    // Public key that signs the manifest
-    public const string PublicKey = "I04bkki79Cira5VjNr1qqjJdPKFdKEn9fAkWbHhus+Y=";
+    // Public key that signs the manifest; EVNORIA_PUBLIC_KEY goes with EVNORIA_BASE_URL.
+    public static string PublicKey => Environment.GetEnvironmentVariable("EVNORIA_PUBLIC_KEY") ?? "I04bkki79Cira5VjNr1qqjJdPKFdKEn9fAkWbHhus+Y=";
 
     public static readonly string AppData = Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "EvnoRia");
