@@ -257,15 +257,17 @@ public class Updater
         long total = need.Sum(f => f.size), done = 0;
         // Count the progress that already exists in the .part files, so a
         // resumed download does not look like it restarted from zero.
-        foreach (var f in need)
+        foreach (var f in need.DistinctBy(f => f.sha256))
         {
             string pp = Path.Combine(parts, f.sha256 + ".part");
             // Capped at the file size so an oversized part cannot push progress above the total.
+            // Entries with the same content share one part, so it is counted once.
             if (File.Exists(pp)) done += Math.Min(new FileInfo(pp).Length, f.size);
         }
         // Largest files are queued first so the four workers are less likely to end with one big
-        // file running alone.
-        var queue = new ConcurrentQueue<ManifestFile>(need.OrderByDescending(f => f.size));
+        // file running alone. Entries with the same content share one part file, so one worker
+        // takes them one after the other.
+        var queue = new ConcurrentQueue<IGrouping<string, ManifestFile>>(need.GroupBy(f => f.sha256).OrderByDescending(g => g.First().size));
         int finished = 0;
         var lastSave = Stopwatch.StartNew();
 
@@ -273,23 +275,24 @@ public class Updater
 
         async Task Worker()
         {
-            while (queue.TryDequeue(out var f))
-            {
-                await One(f, parts, Add, ct);
-                int fin = Interlocked.Increment(ref finished);
-
-                // Save the state about once a minute during long downloads. If
-                // the process dies in the middle, the files already done are
-                // verified by hash on the next run instead of being downloaded
-                // again.
-                if (lastSave.Elapsed.TotalSeconds >= 60)
+            while (queue.TryDequeue(out var same))
+                foreach (var f in same)
                 {
-                    lastSave.Restart();
-                    SaveState();
-                }
+                    await One(f, parts, Add, ct);
+                    int fin = Interlocked.Increment(ref finished);
 
-                Status("Downloading...", $"My Island\r\n{fin}/{need.Count} files");
-            }
+                    // Save the state about once a minute during long downloads. If
+                    // the process dies in the middle, the files already done are
+                    // verified by hash on the next run instead of being downloaded
+                    // again.
+                    if (lastSave.Elapsed.TotalSeconds >= 60)
+                    {
+                        lastSave.Restart();
+                        SaveState();
+                    }
+
+                    Status("Downloading...", $"My Island\r\n{fin}/{need.Count} files");
+                }
         }
 
         try
@@ -309,8 +312,8 @@ public class Updater
         string part = Path.Combine(parts, f.sha256 + ".part");
         long have = File.Exists(part) ? new FileInfo(part).Length : 0;
         // A part longer than the expected size cannot be a prefix of the object, so it is
-        // discarded rather than resumed.
-        if (have > f.size) { File.Delete(part); add(-have); have = 0; }
+        // discarded rather than resumed; progress counted it only up to the size.
+        if (have > f.size) { File.Delete(part); add(-f.size); have = 0; }
         if (have < f.size)
         {
             using var req = new HttpRequestMessage(HttpMethod.Get, ObjUrl(f.sha256));

@@ -80,9 +80,11 @@ public class UpdaterTests : IDisposable
     [Fact]
     public async Task FirstInstall_FillsAnEmptyFolder_AndThenFindsNothingToDo()
     {
+        // Two entries with the same content share one object and one part file.
+        Put(Site, "data/copy.pak", Bytes(900_000, 2));
         Serve();
-        Assert.Equal(4, (await Update()).Count);
-        foreach (var p in new[] { "system/l2.exe", "system/Option.ini", "data/big.pak", "data/maps/one.map" }) AssertSame(p);
+        Assert.Equal(5, (await Update()).Count);
+        foreach (var p in new[] { "system/l2.exe", "system/Option.ini", "data/big.pak", "data/copy.pak", "data/maps/one.map" }) AssertSame(p);
         Assert.True(new Updater(Game).LooksInstalled);
         Assert.Empty(await Update());
     }
