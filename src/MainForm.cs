@@ -183,7 +183,8 @@ public class MainForm : Form
             // navigation is cancelled and opened in the system browser.
             web.CoreWebView2.NavigationStarting += (_, e) => { if (!Allowed(e.Uri)) { e.Cancel = true; OpenExternal(e.Uri); } };
             web.CoreWebView2.NewWindowRequested += (_, e) => { e.Handled = true; OpenExternal(e.Uri); };
-            web.CoreWebView2.NavigationCompleted += (_, e) => { if (!e.IsSuccess) web.CoreWebView2.NavigateToString(Offline()); };
+            // A navigation cancelled above also completes without success; it is not an outage.
+            web.CoreWebView2.NavigationCompleted += (_, e) => { if (!e.IsSuccess && e.WebErrorStatus != CoreWebView2WebErrorStatus.OperationCanceled) web.CoreWebView2.NavigateToString(Offline()); };
             web.CoreWebView2.Navigate("https://zendario.example/launcher/launcher.html?v=" + Config.Current.ToString(3));
         }
         catch (Exception)
