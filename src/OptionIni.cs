@@ -38,7 +38,10 @@ public static class OptionIni
             return;
         }
 
-        var text = File.ReadAllText(path, Enc);
+        // The reader follows a byte order mark when there is one; the file is written back in that
+        // same encoding.
+        string text; Encoding enc;
+        using (var r = new StreamReader(path, Enc, true)) { text = r.ReadToEnd(); enc = r.CurrentEncoding; }
         // Writes back with the file's own line ending. A file that has no CRLF anywhere is treated
         // as LF-only.
         var eol = text.Contains("\r\n") ? "\r\n" : "\n";
@@ -80,7 +83,7 @@ public static class OptionIni
         // Writes to a temp file first and keeps the previous file as .bak, then moves it into
         // place, so a failed write never leaves a half-written Option.ini.
         var tmp = path + ".tmp";
-        File.WriteAllText(tmp, string.Join(eol, lines), Enc);
+        File.WriteAllText(tmp, string.Join(eol, lines), enc);
         File.Copy(path, path + ".bak", overwrite: true);
         File.Move(tmp, path, overwrite: true);
     }
