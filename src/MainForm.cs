@@ -276,11 +276,11 @@ public class MainForm : Form
             }
             // The version is recorded only after every file has downloaded, so an interrupted run
             // is not marked current.
-            up.State.version = up.M!.version;
+            up.State.version = up.Manifest!.version;
             up.SaveState();
             pDone = pTotal = 1;
             status.Text = "Ready to play.";
-            detail.Text = "Version " + up.M.version + (full ? " · all files verified" : "");
+            detail.Text = "Version " + up.Manifest.version + (full ? " · all files verified" : "");
             SetMode(Mode.Play);
         }
         catch (OperationCanceledException) { }
@@ -288,7 +288,7 @@ public class MainForm : Form
         {
             // A failure before any manifest arrives on an existing install is treated as a network
             // problem, so the player can still start the installed version.
-            bool network = up.LooksInstalled && up.M == null;
+            bool network = up.LooksInstalled && up.Manifest == null;
             status.Text = network ? "Could not check for updates." : "Error: " + ex.Message;
             detail.Text = network ? "You can play with the current version or try again." : "Click RETRY. The download will resume where it stopped.";
             SetMode(network ? Mode.Play : Mode.Retry);

@@ -103,7 +103,7 @@ public static class Config
 public class Updater
 {
     public string GameDir;
-    public Manifest? M;
+    public Manifest? Manifest;
     public Action<string>? Phase;
 
     // One reused client with proper timeouts.
@@ -179,15 +179,15 @@ public class Updater
         // Nothing from the payload is parsed or used until the Ed25519 signature over its raw
         // bytes has been verified.
         if (!v.VerifySignature(sig)) throw new Exception("The update manifest signature is invalid.");
-        M = JsonSerializer.Deserialize<Manifest>(Encoding.UTF8.GetString(payload))!;
-        if (M.schema != 1 || M.files == null) throw new Exception("Unknown update manifest format.");
+        Manifest = JsonSerializer.Deserialize<Manifest>(Encoding.UTF8.GetString(payload))!;
+        if (Manifest.schema != 1 || Manifest.files == null) throw new Exception("Unknown update manifest format.");
         // Paths with "..", rooted paths or hashes that are not 64 hex characters are rejected,
         // since paths are combined with the game directory and hashes name the object URL and part
         // file.
-        foreach (var f in M.files)
+        foreach (var f in Manifest.files)
             if (f.path.Contains("..") || Path.IsPathRooted(f.path) || f.sha256.Length != 64)
                 throw new Exception("Invalid file path in the update manifest.");
-        return M;
+        return Manifest;
     }
 
     public static string Sha(string file, Action<long>? onBytes = null)
@@ -205,15 +205,15 @@ public class Updater
     /// Objects are stored by hash with the first two characters as a folder, so "ab12…" becomes
     /// objects/ab/ab12….
     /// </summary>
-    string ObjUrl(string sha) => Config.BaseUrl + (M.objects ?? "objects/") + sha[..2] + "/" + sha;
+    string ObjUrl(string sha) => Config.BaseUrl + (Manifest.objects ?? "objects/") + sha[..2] + "/" + sha;
 
     /// <summary>Compares the local files with the manifest. full=true rehashes everything.</summary>
     public List<ManifestFile> Check(bool full, CancellationToken ct)
     {
         var need = new List<ManifestFile>();
-        long totalHash = M.files.Sum(f => f.size), done = 0;
+        long totalHash = Manifest.files.Sum(f => f.size), done = 0;
         int i = 0;
-        foreach (var f in M.files)
+        foreach (var f in Manifest.files)
         {
             ct.ThrowIfCancellationRequested();
             i++;
@@ -236,7 +236,7 @@ public class Updater
             }
             else
             {
-                Status("Checking files...", $"{i}/{M.files.Count}  {f.path}");
+                Status("Checking files...", $"{i}/{Manifest.files.Count}  {f.path}");
                 sha = Sha(p, n => { done += n; Progress(done, totalHash); });
                 lock (stateLock) State.files[f.path] = new StateEntry { size = fi.Length, mtime = mt, sha256 = sha };
             }
@@ -364,7 +364,7 @@ public class Updater
     /// <summary>Updates the launcher itself. Returns true if it is restarting.</summary>
     public async Task<bool> SelfUpdate(CancellationToken ct)
     {
-        var l = M.launcher;
+        var l = Manifest.launcher;
         string? exe = Environment.ProcessPath;
         if (l == null || exe == null || !Version.TryParse(l.version, out var nv) || nv <= Config.Current)
             return false;

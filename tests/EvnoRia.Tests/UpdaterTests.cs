@@ -69,7 +69,7 @@ public class UpdaterTests : IDisposable
         await up.FetchManifest(ct);
         var need = up.Check(full, ct);
         if (need.Count > 0) await up.Download(need, ct);
-        up.State.version = up.M!.version;
+        up.State.version = up.Manifest!.version;
         up.SaveState();
         return need.Select(f => f.path).OrderBy(p => p).ToList();
     }
