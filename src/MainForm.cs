@@ -7,7 +7,7 @@ namespace EvnoRia;
 /// <summary>Updater UI: news filling the window (WebView2), update panel at the bottom.</summary>
 public class MainForm : Form
 {
-    static readonly Color Bg = Color.FromArgb(0x0a, 0x0d, 0x13), Panel2 = Color.FromArgb(0x0e, 0x13, 0x1b),
+    static readonly Color Bg = Color.FromArgb(0x0a, 0x0d, 0x13), PanelBg = Color.FromArgb(0x0e, 0x13, 0x1b),
         Gold = Color.FromArgb(0xd9, 0xbb, 0x7d), Muted = Color.FromArgb(0xb6, 0xb7, 0xbf);
 
     readonly Microsoft.Web.WebView2.WinForms.WebView2 web;
@@ -40,7 +40,7 @@ public class MainForm : Form
         StartPosition = FormStartPosition.CenterScreen;
         AutoScaleMode = AutoScaleMode.Dpi;
 
-        var bottom = new Panel { Dock = DockStyle.Bottom, Height = 120, BackColor = Panel2, Padding = new Padding(20, 14, 20, 14) };
+        var bottom = new Panel { Dock = DockStyle.Bottom, Height = 120, BackColor = PanelBg, Padding = new Padding(20, 14, 20, 14) };
 
         web = new Microsoft.Web.WebView2.WinForms.WebView2 { Dock = DockStyle.Fill, DefaultBackgroundColor = Bg };
 
@@ -58,7 +58,7 @@ public class MainForm : Form
         folder = new LinkLabel { AutoSize = false, LinkColor = Gold, ActiveLinkColor = Color.White, ForeColor = Muted, Font = new Font("Segoe UI", 8.5f), AutoEllipsis = true };
         folder.SetBounds(20, 88, 560, 20);
         verify = new LinkLabel { AutoSize = true, Text = "Check files", LinkColor = Gold, ActiveLinkColor = Color.White, Font = new Font("Segoe UI", 8.5f), Location = new Point(600, 88) };
-        windowed = new CheckBox { AutoSize = true, Text = "Windowed mode", ForeColor = Color.FromArgb(0xb6, 0xb7, 0xbf), Font = new Font("Segoe UI", 8.5f), Cursor = Cursors.Hand };
+        windowed = new CheckBox { AutoSize = true, Text = "Windowed mode", ForeColor = Muted, Font = new Font("Segoe UI", 8.5f), Cursor = Cursors.Hand };
         foreach (var c in new Control[] { status, detail, bar, folder }) c.Anchor = AnchorStyles.Left | AnchorStyles.Right | AnchorStyles.Top;
         verify.Anchor = AnchorStyles.Right | AnchorStyles.Top;
         windowed.Anchor = AnchorStyles.Right | AnchorStyles.Top;
@@ -126,8 +126,7 @@ public class MainForm : Form
     {
         // A missing or corrupt file yields an empty dictionary, so every setting falls back to its
         // default.
-        try { return JsonSerializer.Deserialize<Dictionary<string, string>>(File.ReadAllText(SettingsPath)) ?? new(); } catch { return new();
-        }
+        try { return JsonSerializer.Deserialize<Dictionary<string, string>>(File.ReadAllText(SettingsPath)) ?? new(); } catch { return new(); }
     }
 
     static void SaveSetting(string key, string value)
@@ -196,8 +195,7 @@ public class MainForm : Form
                 LinkColor = Gold, BackColor = Bg, Font = new Font("Segoe UI", 11),
                 Text = "The news panel needs Microsoft WebView2. Download: https://go.microsoft.com/fwlink/p/?LinkId=2124703\n\nVote for us: https://zendario.example",
             };
-            var ltext = tip.Text;
-            tip.LinkArea = new LinkArea(ltext.IndexOf("https"), "https://go.microsoft.com/fwlink/p/?LinkId=2124703".Length);
+            tip.LinkArea = new LinkArea(tip.Text.IndexOf("https"), "https://go.microsoft.com/fwlink/p/?LinkId=2124703".Length);
             tip.LinkClicked += (_, _) => OpenExternal("https://go.microsoft.com/fwlink/p/?LinkId=2124703");
             web.Visible = false;
             Controls.Add(tip);
@@ -210,7 +208,7 @@ public class MainForm : Form
     static bool Allowed(string uri) =>
         uri.StartsWith("about:") || uri.StartsWith("data:") ||
         (Uri.TryCreate(uri, UriKind.Absolute, out var u) && u.Scheme == "https" &&
-        (u.Host == "zendario.example" || u.Host == "www.zendario.example") && u.AbsolutePath.StartsWith("/launcher/"));
+        (u.Host == "zendario.example" || u.Host == "www.zendario.example") && u.AbsolutePath.StartsWith(Config.BasePath));
 
     static void OpenExternal(string uri)
     {
